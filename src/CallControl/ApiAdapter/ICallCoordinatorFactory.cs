@@ -1,0 +1,7 @@
+namespace Fenlario.DeviceConnector.CallControl.ApiAdapter
+{
+    internal interface ICallCoordinatorFactory
+    {
+        ICallCoordinator Create();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Fenlario.DeviceConnector
+{
+    internal static class FeatureName
+    {
+        public const string Gnp = "gnp";
+    }
+}

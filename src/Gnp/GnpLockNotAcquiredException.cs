@@ -1,0 +1,9 @@
+namespace Fenlario.DeviceConnector.Gnp
+{
+    class GnpLockNotAcquiredException : RecoverableFlowErrorException
+    {
+        public GnpLockNotAcquiredException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Fenlario.DeviceConnector
+{
+    public interface ISdkActionListener
+    {
+        Task ListenForActions(CancellationToken token);
+    }
+}

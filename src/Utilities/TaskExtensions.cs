@@ -1,0 +1,27 @@
+using System.Threading;
+using System.Threading.Tasks;
+using System.Collections.Generic;
+using System.Linq;
+using Fenlario.DeviceConnector.Logging;
+
+namespace Fenlario.DeviceConnector.Utilities
+{
+    internal static class TaskExtensions
+    {
+        public static async Task WhenAllOrCancelled(this IEnumerable<Task> tasks, CancellationToken cancellationToken)
+        {
+            await Task.WhenAny(Task.WhenAll(tasks.ToArray()), Task.Delay(-1, cancellationToken));
+
+            cancellationToken.ThrowIfCancellationRequested();
+        }
+
+        public static CancellationTokenSource CancelWhenDone(this Task task)
+        {
+            var listenerCancellation = new CancellationTokenSource();
+
+            task.ContinueWith(_ => listenerCancellation.Cancel(), TaskContinuationOptions.ExecuteSynchronously);
+
+            return listenerCancellation;
+        }
+    }
+}
