@@ -45,11 +45,11 @@ namespace Fenlario.DeviceConnector.ActionHandlers
             callContexts.Clear();
         }
 
-        public Task<bool> HandleAsync(ActionBase action)
+        public async Task<bool> HandleAsync(ActionBase action)
         {            
             try
             {
-                return action switch
+                return await (action switch
                 {
                     StartCallAction startCallAction => HandleStartCall(startCallAction),
                     SignalIncomingCallAction signalIncomingCallAction => SignalIncomingCallAction(signalIncomingCallAction),
@@ -61,7 +61,7 @@ namespace Fenlario.DeviceConnector.ActionHandlers
                     HoldAction holdAction => HandleHoldAction(holdAction),
                     ResumeAction resumeAction => HandleResumeAction(resumeAction),
                     _ => Task.FromResult(false),
-                };
+                });
             }
             catch (InvalidCallStateException invalidCallStateException)
             {
@@ -72,7 +72,7 @@ namespace Fenlario.DeviceConnector.ActionHandlers
                 logger.Error("No active call session found for the given transport ID.");
             }
 
-            return Task.FromResult(true);
+            return true;
         }
         
         private async Task<bool> HandleStartCall(StartCallAction startCallAction)

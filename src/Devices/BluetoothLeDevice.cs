@@ -14,6 +14,12 @@ namespace Fenlario.DeviceConnector.Devices
         private IGnProtocol gnp;
         public event EventHandler<GnProtocolPacketInputEventArgs> PacketReceived;
 
+        public BluetoothLeDevice(GNAudio.DeviceApis.Bluetooth.Le.BluetoothLeDevice device, IGnProtocol gnp, SerialNumber serialNumber, ProductId productId)
+            : base(new TransportId(device.Id.Value), device.Name, serialNumber, GNAudio.DeviceApis.UsbDeviceInformation.VendorId.Fenlario, productId)
+        {
+            this.gnp = gnp;
+        }
+
         public void Start()
         {
             this.gnp.GnProtocolEventPacketReceived += this.GnpPacketReceived;

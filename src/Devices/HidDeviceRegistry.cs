@@ -44,9 +44,10 @@ namespace Fenlario.DeviceConnector.Devices
         {
             usbDeviceScanner.UsbHidDeviceAdded += OnFenlarioUsbHidDeviceAdded;
             usbDeviceScanner.UsbHidDeviceRemoved += OnFenlarioUsbHidDeviceRemoved;
-            usbDeviceScanner.Start();
-            await Task.WhenAll(initialDeviceAnnouncements);
             initialScan = true;
+            usbDeviceScanner.Start();
+            initialScan = false;
+            await Task.WhenAll(initialDeviceAnnouncements);
         }
 
         public void Dispose()

@@ -46,9 +46,10 @@ namespace Fenlario.DeviceConnector.Devices
         {
             usbDeviceScanner.UsbDeviceAdded += OnFenlarioUsbDeviceAdded;
             usbDeviceScanner.UsbDeviceRemoved += OnFenlarioUsbDeviceRemoved;
-            usbDeviceScanner.Start();
-            await Task.WhenAll(initialDeviceAnnouncements);
             initialScan = true;
+            usbDeviceScanner.Start();
+            initialScan = false;
+            await Task.WhenAll(initialDeviceAnnouncements);
         }
 
         public void Dispose()

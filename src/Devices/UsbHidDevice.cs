@@ -30,6 +30,16 @@ namespace Fenlario.DeviceConnector.Devices
 
         private readonly HidGnpPacketStream packetStream;
 
+        public UsbHidDevice(IDeviceEventPublisher eventPublisher, ILogReporter logReporter, IUsbHidDevice device, HidDescriptor descriptor)
+            : base(new UsbTransportId(device.DeviceInstanceId), device.Name, device.SerialNumber, device.VendorId, device.ProductId)
+        {
+            this.eventPublisher = eventPublisher;
+            this.logReporter = logReporter;
+            this.descriptor = descriptor;
+            Device = device;
+            packetStream = new HidGnpPacketStream(logReporter, device.TopLevelCollections);
+        }
+
         public async Task SendCommand(byte[] commandData)
         {
             var tlc = GetTopLevelCollection(ReportType.Output, Usage.GnProtocol.GnData);

@@ -1,0 +1,10 @@
+using System;
+
+namespace Fenlario.DeviceConnector.CallControl.CallControlDevices
+{
+    internal interface ICaptureDeviceEnumerator
+    {
+        CaptureDevice GetDefaultDevice();
+        CaptureDevice GetCaptureDeviceForContainer(Guid containerId);
+    }
+}

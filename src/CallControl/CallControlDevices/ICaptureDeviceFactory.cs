@@ -1,0 +1,9 @@
+using Fenlario.DeviceConnector.CallControl.Native;
+
+namespace Fenlario.DeviceConnector.CallControl.CallControlDevices
+{
+    internal interface ICaptureDeviceFactory
+    {
+        CaptureDevice CreateFrom(IMMDevice device);
+    }
+}

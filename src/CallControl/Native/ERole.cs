@@ -1,0 +1,9 @@
+namespace Fenlario.DeviceConnector.CallControl.Native
+{
+    internal enum ERole
+    {
+        eConsole,
+        eMultimedia,
+        eCommunications
+    }
+}

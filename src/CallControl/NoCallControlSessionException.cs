@@ -1,0 +1,8 @@
+using System;
+
+namespace Fenlario.DeviceConnector.CallControl
+{
+    internal sealed class NoCallControlSessionException : Exception
+    {
+    }
+}

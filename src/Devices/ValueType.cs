@@ -1,0 +1,8 @@
+namespace Fenlario.DeviceConnector.Devices
+{
+    public enum ValueType
+    {
+        Absolute,
+        Relative
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Fenlario.DeviceConnector.Domain
+{
+    internal interface ISystemEventMonitor
+    {
+        event EventHandler<SystemEventArgs> SystemEventEmitted;
+
+        void Start();
+    }
+}

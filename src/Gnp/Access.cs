@@ -1,0 +1,9 @@
+namespace Fenlario.DeviceConnector.Gnp
+{
+    public enum Access
+    {
+        Public,
+        PublicReadonly,
+        Private
+    }
+}

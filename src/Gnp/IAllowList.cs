@@ -1,0 +1,9 @@
+using GNAudio.DeviceApis.GnProtocol;
+
+namespace Fenlario.DeviceConnector.Gnp
+{
+    interface IAllowList
+    {
+        Access GetAccess(Subcommand subcommand);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Fenlario.DeviceConnector.Gnp
+{
+    interface IGnpAccessControlFactory
+    {
+        IGnpAccessControl Create();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Fenlario.DeviceConnector.Gnp
+{
+    interface IGnpDevice
+    {
+        Task SendCommand(byte[] commandData);
+    }
+}

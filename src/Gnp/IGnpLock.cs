@@ -1,0 +1,10 @@
+using System;
+
+namespace Fenlario.DeviceConnector.Gnp
+{
+    interface IGnpLock : IDisposable
+    {
+        void Take();
+        void Release();
+    }
+}

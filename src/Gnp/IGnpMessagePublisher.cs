@@ -1,0 +1,12 @@
+using System.Threading.Tasks;
+using Fenlario.DeviceConnector.Devices;
+using GNAudio.DeviceApis.GnProtocol;
+
+namespace Fenlario.DeviceConnector.Gnp
+{
+    interface IGnpMessagePublisher
+    {
+        Task Publish(TransportId transportId, GnpPacket packet);
+        Task PublishNackOf(TransportId transportId, GnpPacket request);
+    }
+}

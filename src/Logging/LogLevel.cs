@@ -1,0 +1,10 @@
+namespace Fenlario.DeviceConnector.Logging
+{
+    public enum LogLevel
+    {
+        Debug,
+        Info,
+        Warning,
+        Error
+    }
+}

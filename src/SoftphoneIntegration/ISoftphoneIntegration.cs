@@ -1,0 +1,13 @@
+using System;
+
+namespace Fenlario.DeviceConnector.SoftphoneIntegration
+{
+    internal interface ISoftphoneIntegration
+    {
+        bool Connected { get; }
+        Action<bool> InFocus { get; set; }
+        bool IsInFocus { get; set; }
+        bool ConnectClient(Guid id, string clientName, Version clientVersion);
+        void DisconnectClient();
+    }
+}

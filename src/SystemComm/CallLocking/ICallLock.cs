@@ -1,0 +1,10 @@
+using System;
+
+namespace Fenlario.DeviceConnector.SystemComm.CallLocking
+{
+    internal interface ICallLock : IDisposable
+    {
+        bool Take();
+        void Release();
+    }
+}

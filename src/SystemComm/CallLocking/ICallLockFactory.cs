@@ -1,0 +1,9 @@
+using GNAudio.DeviceApis.UsbDeviceInformation;
+
+namespace Fenlario.DeviceConnector.SystemComm.CallLocking
+{
+    internal interface ICallLockFactory
+    {
+        ICallLock CreateCallLock(DevicePath devicePath);
+    }
+}

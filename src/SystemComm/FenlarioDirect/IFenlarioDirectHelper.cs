@@ -1,0 +1,7 @@
+namespace Fenlario.DeviceConnector.SystemComm.FenlarioDirect
+{
+    public interface IFenlarioDirectHelper
+    {
+        bool IsFenlarioDirectInstalled();
+    }
+}
