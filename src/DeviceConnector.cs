@@ -48,10 +48,10 @@ namespace Fenlario.DeviceConnector
             var listener = actionListener.ListenForActions(cancellation.Token);
             using var listenerDone = listener.CancelWhenDone();
             using var running = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token, listenerDone.Token);
+            var lockQueue = gnpLockQueue.Start(running.Token);
 
             try
             {
-                var lockQueue = gnpLockQueue.Start(running.Token);
                 await logReporter.MeasureAsync("Initial device scan", () => deviceRegistry.StartAsync(running.Token), running.Token);
                 await new[] { listener, lockQueue }.WhenAllOrCancelled(running.Token);
             }
@@ -59,6 +59,9 @@ namespace Fenlario.DeviceConnector
             {
                 // The SDK closed its stream, or the Device Connector was told to stop.
             }
+
+            // The lock queue ends on that cancellation; it must end before its services are disposed.
+            await Task.WhenAny(lockQueue);
         }
 
         public void Dispose()
