@@ -149,13 +149,13 @@ namespace DeviceConnector.Tests
             }, $"host.log line '{text}'");
         }
 
-        /// <summary>Closes standard input (unless told not to) and returns the exit code.</summary>
-        public int Exit(bool closeInput = true)
+        /// <summary>Closes standard input (unless told not to), waits for the end and fails unless the exit code is one of <paramref name="codes"/>.</summary>
+        public void AssertExit(bool closeInput, params int[] codes)
         {
             if (closeInput) process.StandardInput.Close();
-            if (!process.WaitForExit((int)ExitTimeout.TotalMilliseconds)) throw Failure("the program to exit");
+            if (!process.WaitForExit((int)ExitTimeout.TotalMilliseconds)) throw Failure("Timed out waiting for the program to exit");
             reader.Join(Timeout);
-            return process.ExitCode;
+            if (!codes.Contains(process.ExitCode)) throw Failure($"The program exited with {process.ExitCode}");
         }
 
         public void Interrupt() => Process.Start("kill", $"-INT {process.Id}").WaitForExit();
@@ -208,12 +208,12 @@ namespace DeviceConnector.Tests
                 if (ended) break;
                 Thread.Sleep(20);
             }
-            throw Failure(what);
+            throw Failure("Timed out waiting for " + what);
         }
 
         private Exception Failure(string what)
         {
-            lock (stderr) return new XunitException($"Timed out waiting for {what}.\nEvents:\n{string.Join("\n", Events)}\nhost.log:\n{string.Join("\n", HostLog)}\nstderr:\n{stderr}");
+            lock (stderr) return new XunitException($"{what}.\nEvents:\n{string.Join("\n", Events)}\nhost.log:\n{string.Join("\n", HostLog)}\nstderr:\n{stderr}");
         }
 
         // Device files (see the README's stand-ins part) and GNP packets.

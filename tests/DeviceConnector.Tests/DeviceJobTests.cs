@@ -16,7 +16,7 @@ namespace DeviceConnector.Tests
             Assert.True(c.Wait("ready").Is("fenlarioDirectInstalled", false));
             var attach = c.Wait("attach", e => e.Is("id", HeadsetId) && e.Is("serialNumber", "HS0001") && e.Is("productId", 0x24C8));
             Assert.Contains("\"reportType\":\"Feature\",\"usagePage\":11,\"usage\":158", attach.Get("descriptor"));
-            Assert.Equal(0, c.Exit());
+            c.AssertExit(true, 0);
         }
 
         [Fact]
@@ -28,7 +28,7 @@ namespace DeviceConnector.Tests
 
             c.WaitLog("warning", "received signal to terminate");
             // The handler cancels the run and declines the signal: the run's end (0) races the default handler's exit (130).
-            Assert.Contains(c.Exit(closeInput: false), new[] { 0, 130 });
+            c.AssertExit(false, 0, 130);
         }
 
         [Theory]

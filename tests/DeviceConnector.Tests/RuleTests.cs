@@ -328,6 +328,7 @@ namespace DeviceConnector.Tests
             var folder = Path.Combine(Path.GetTempPath(), "dc-tests", "in-process-" + Process.GetCurrentProcess().Id);
             Directory.CreateDirectory(Path.Combine(folder, "devices"));
             Environment.SetEnvironmentVariable("STUB_MACHINE", folder);
+            AppDomain.CurrentDomain.DomainUnload += (_, _) => Directory.Delete(folder, true);
             return folder;
         });
 
