@@ -5,13 +5,15 @@ using Fenlario.DeviceConnector.Devices;
 using Fenlario.DeviceConnector.Domain;
 using Fenlario.DeviceConnector.Gnp;
 using Fenlario.DeviceConnector.Logging;
+using Fenlario.DeviceConnector.SoftphoneIntegration;
 using Fenlario.DeviceConnector.Utilities;
 
 namespace Fenlario.DeviceConnector
 {
     /// <summary>
     /// Runs the Device Connector: announces it is ready, announces the devices, serves the GNP lock
-    /// queue and handles the SDK's actions until the SDK closes its stream or Cancel is called.
+    /// queue and handles the SDK's actions until the SDK closes its stream or Cancel is called;
+    /// then disconnects the softphone client.
     /// </summary>
     internal sealed class DeviceConnector : IDisposable
     {
@@ -20,6 +22,7 @@ namespace Fenlario.DeviceConnector
         private readonly IGnpLockQueue gnpLockQueue;
         private readonly ISdkActionListener actionListener;
         private readonly ILogReporter logReporter;
+        private readonly ISoftphoneIntegration softphoneIntegration;
         private readonly CancellationTokenSource cancellation = new CancellationTokenSource();
 
         public DeviceConnector(
@@ -27,13 +30,15 @@ namespace Fenlario.DeviceConnector
             IDeviceRegistry deviceRegistry,
             IGnpLockQueue gnpLockQueue,
             ISdkActionListener actionListener,
-            ILogReporter logReporter)
+            ILogReporter logReporter,
+            ISoftphoneIntegration softphoneIntegration)
         {
             this.systemEventHandler = systemEventHandler;
             this.deviceRegistry = deviceRegistry;
             this.gnpLockQueue = gnpLockQueue;
             this.actionListener = actionListener;
             this.logReporter = logReporter;
+            this.softphoneIntegration = softphoneIntegration;
         }
 
         public void Cancel()
@@ -62,6 +67,8 @@ namespace Fenlario.DeviceConnector
 
             // The lock queue ends on that cancellation; it must end before its services are disposed.
             await Task.WhenAny(lockQueue);
+
+            softphoneIntegration.DisconnectClient();
         }
 
         public void Dispose()

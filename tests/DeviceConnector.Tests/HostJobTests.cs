@@ -1,4 +1,5 @@
 // One test a job, through the program as Program joins it: call locks, softphone focus, power, logs, unknown actions.
+using System.IO;
 using System.Linq;
 using Xunit;
 using static DeviceConnector.Tests.Connector;
@@ -45,6 +46,15 @@ namespace DeviceConnector.Tests
             c.Wait("softphoneInFocus", e => e.Is("inFocus", true));
             c.Input("softphone-focus false");
             c.Wait("softphoneInFocus", e => e.Is("inFocus", false));
+
+            // When the SDK closes its stream the client is disconnected and its CurrentUser key removed.
+            var key = Path.Combine(c.Machine, "home", ".mono", "registry", "CurrentUser", "software", "fenlario", "sdk",
+                "fenlariohidtelephonysdkclients", "{0f8fad5b-d9cb-469f-a165-70867728950e}");
+            Assert.True(Directory.Exists(key));
+            c.AssertExit(true, 0);
+            c.WaitHost("softphone IsSoftphoneConnected false");
+            c.WaitHost("softphone UnregisterClient {0f8fad5b-d9cb-469f-a165-70867728950e}");
+            Assert.False(Directory.Exists(key));
         }
 
         [Fact]
