@@ -26,7 +26,7 @@ namespace Fenlario.DeviceConnector.Domain
         public static extern uint PowerRegisterSuspendResumeNotification(uint flags, ref DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS receipient, ref IntPtr registrationHandle);
 
         [DllImport("Powrprof.dll", SetLastError = true)]
-        public static extern uint PowerUnregisterSuspendResumeNotification(ref IntPtr registrationHandle);
+        public static extern uint PowerUnregisterSuspendResumeNotification(IntPtr registrationHandle);
 
         public const int DEVICE_NOTIFY_CALLBACK = 0x00000002;
 

@@ -1,6 +1,6 @@
 /*
  * Reports system suspend and resume as EventPowerModeChange events by registering a callback with
- * Powrprof. Start builds the subscribe structure, registers it and logs the Win32 error if
+ * Powrprof. Start builds the subscribe structure, registers it and logs the returned error if
  * registration fails. The callback maps event types to PowerMode and raises SystemEventEmitted,
  * ignoring all other types. Dispose unregisters the callback and frees the unmanaged buffer.
  */
@@ -49,9 +49,8 @@ namespace Fenlario.DeviceConnector.Domain
             var status = NativeMethods.PowerRegisterSuspendResumeNotification(NativeMethods.DEVICE_NOTIFY_CALLBACK, ref recipient, ref registrationHandle);
             if (status != 0)
             {
-                // GetLastWin32Error has the native error to read because the import sets
-                // SetLastError.
-                logger.Error("Could not register for power notifications: " + Marshal.GetLastWin32Error());
+                // The registration returns the Win32 error code itself.
+                logger.Error("Could not register for power notifications: " + status);
             }
         }
 
@@ -59,7 +58,7 @@ namespace Fenlario.DeviceConnector.Domain
         {
             if (registrationHandle != IntPtr.Zero)
             {
-                NativeMethods.PowerUnregisterSuspendResumeNotification(ref registrationHandle);
+                NativeMethods.PowerUnregisterSuspendResumeNotification(registrationHandle);
             }
 
             if (recipientPointer != IntPtr.Zero)

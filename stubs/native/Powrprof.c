@@ -2,8 +2,9 @@
  * Stand-in for Powrprof's suspend/resume notifications. Registering keeps the callback and context of
  * the DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS and starts a thread that reads the lines added to the
  * machine's input file ($STUB_MACHINE/input) after registration: `power suspend` calls the callback
- * with PBT_APMSUSPEND, `power resume` with PBT_APMRESUMEAUTOMATIC. Unregistering stops the thread;
- * it takes a pointer to the handle, as src/Domain/NativeMethods.cs declares it.
+ * with PBT_APMSUSPEND, `power resume` with PBT_APMRESUMEAUTOMATIC. Unregistering takes the handle by
+ * value, as Windows does: for a handle of a registration it stops the thread and appends
+ * `power unregistered` to host.log; any other value is refused with ERROR_INVALID_HANDLE.
  */
 #include <pthread.h>
 #include <stdio.h>
@@ -14,6 +15,7 @@
 
 #define PBT_APMSUSPEND 0x4
 #define PBT_APMRESUMEAUTOMATIC 0x12
+#define ERROR_INVALID_HANDLE 6
 
 typedef unsigned int (*DeviceNotifyCallbackRoutine)(void *context, unsigned int type, void *setting);
 
@@ -23,14 +25,18 @@ typedef struct
     void *context;
 } DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS;
 
-typedef struct
+typedef struct Registration
 {
     DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS recipient;
     char path[4096];
     long offset;
     volatile int stop;
     pthread_t thread;
+    struct Registration *next;
 } Registration;
+
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+static Registration *registrations;
 
 static void OnLine(Registration *r, const char *line)
 {
@@ -86,15 +92,46 @@ unsigned int PowerRegisterSuspendResumeNotification(unsigned int flags, DEVICE_N
     }
     r->offset = stat(r->path, &st) == 0 ? st.st_size : 0;
     pthread_create(&r->thread, NULL, TailInput, r);
+    pthread_mutex_lock(&lock);
+    r->next = registrations;
+    registrations = r;
+    pthread_mutex_unlock(&lock);
     *handle = r;
     return 0;
 }
 
-unsigned int PowerUnregisterSuspendResumeNotification(void **handle)
+unsigned int PowerUnregisterSuspendResumeNotification(void *handle)
 {
-    Registration *r = *handle;
+    Registration **at = &registrations;
+    pthread_mutex_lock(&lock);
+    while (*at != NULL && *at != handle)
+    {
+        at = &(*at)->next;
+    }
+    Registration *r = *at;
+    if (r != NULL)
+    {
+        *at = r->next;
+    }
+    pthread_mutex_unlock(&lock);
+    if (r == NULL)
+    {
+        return ERROR_INVALID_HANDLE;
+    }
     r->stop = 1;
     pthread_join(r->thread, NULL);
     free(r);
+    const char *machine = getenv("STUB_MACHINE");
+    if (machine != NULL && *machine)
+    {
+        char path[4096];
+        snprintf(path, sizeof(path), "%s/host.log", machine);
+        FILE *log = fopen(path, "a");
+        if (log != NULL)
+        {
+            fputs("power unregistered\n", log);
+            fclose(log);
+        }
+    }
     return 0;
 }
