@@ -190,7 +190,7 @@ namespace Fenlario.DeviceConnector
             {
                 logReporter.Warning($"{Name} received signal to terminate.");
                 breakAction();
-                return false;
+                return true;
             }
             ConsoleEventDelegate d = ControlAction;
             SetConsoleCtrlHandler(d, true);

@@ -1,14 +1,16 @@
 /*
  * Stand-in for kernel32's SetConsoleCtrlHandler (console break). SIGINT arrives as CTRL_C_EVENT (0),
  * SIGTERM as CTRL_CLOSE_EVENT (2). The signal handler only writes the signal to a pipe; a thread of
- * this library calls the registered handlers, last registered first, until one returns true. When
- * all return false it ends the process as Windows' default handler does, with exit code 128 + signal
- * (130 for SIGINT, 143 for SIGTERM).
+ * this library reads it and, as Windows does, starts a new thread for the event that calls the
+ * registered handlers, last registered first, until one returns true (the thread then ends, so the
+ * runtime doesn't wait for it at exit). When all return false it ends the process as Windows' default
+ * handler does, with exit code 128 + signal (130 for SIGINT, 143 for SIGTERM).
  */
 #include <errno.h>
 #include <poll.h>
 #include <pthread.h>
 #include <signal.h>
+#include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
 #include <unistd.h>
@@ -46,9 +48,33 @@ static void Install(void)
     sigaction(SIGTERM, &action, NULL);
 }
 
-static void *CallHandlers(void *unused)
+static void *CallHandlers(void *signal)
+{
+    int signo = (int)(intptr_t)signal;
+    HandlerRoutine snapshot[MAX_HANDLERS];
+    pthread_mutex_lock(&lock);
+    int n = count;
+    memcpy(snapshot, handlers, sizeof(snapshot));
+    pthread_mutex_unlock(&lock);
+
+    unsigned int type = signo == SIGINT ? CTRL_C_EVENT : CTRL_CLOSE_EVENT;
+    int handled = 0;
+    for (int i = n - 1; i >= 0 && !handled; i--)
+    {
+        handled = snapshot[i](type);
+    }
+    if (!handled)
+    {
+        // exit, not _exit: Mono's exit hooks put a terminal back as it was.
+        exit(128 + signo);
+    }
+    return NULL;
+}
+
+static void *ReadSignals(void *unused)
 {
     unsigned char signo;
+    pthread_t thread;
     struct pollfd fd = { pipeFds[0], POLLIN, 0 };
     struct sigaction current;
     for (;;)
@@ -63,23 +89,9 @@ static void *CallHandlers(void *unused)
         {
             continue;
         }
-
-        HandlerRoutine snapshot[MAX_HANDLERS];
-        pthread_mutex_lock(&lock);
-        int n = count;
-        memcpy(snapshot, handlers, sizeof(snapshot));
-        pthread_mutex_unlock(&lock);
-
-        unsigned int type = signo == SIGINT ? CTRL_C_EVENT : CTRL_CLOSE_EVENT;
-        int handled = 0;
-        for (int i = n - 1; i >= 0 && !handled; i--)
+        if (pthread_create(&thread, NULL, CallHandlers, (void *)(intptr_t)signo) == 0)
         {
-            handled = snapshot[i](type);
-        }
-        if (!handled)
-        {
-            // exit, not _exit: Mono's exit hooks put a terminal back as it was.
-            exit(128 + signo);
+            pthread_join(thread, NULL);
         }
     }
 }
@@ -92,7 +104,7 @@ static void Start(void)
         return;
     }
     Install();
-    pthread_create(&thread, NULL, CallHandlers, NULL);
+    pthread_create(&thread, NULL, ReadSignals, NULL);
     pthread_detach(thread);
 }
 

@@ -32,9 +32,10 @@ namespace Fenlario.NET.Sdk.DeviceConnector.Protocol.Port
             Console.SetOut(Console.Error);
         }
 
+        /// <summary>Reads on a thread of its own (not a pool thread, which Mono waits for at exit).</summary>
         public Task<ActionBase> Read(CancellationToken token)
         {
-            return Task.Run(() =>
+            return Task.Factory.StartNew(() =>
             {
                 string line;
                 do
@@ -43,7 +44,7 @@ namespace Fenlario.NET.Sdk.DeviceConnector.Protocol.Port
                 } while (string.IsNullOrWhiteSpace(line));
 
                 return ProtocolJson.ReadAction(line);
-            }, token);
+            }, token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
 
         public Task Write(EventBase message)
