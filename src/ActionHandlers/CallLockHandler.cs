@@ -78,7 +78,10 @@ namespace Fenlario.DeviceConnector.ActionHandlers
 
         private Task<bool> HandleCallLockRelease(ActionReleaseCallLock callLockRelease)
         {
-            UsbTransportId instanceId = UsbTransportId.Parse(callLockRelease.TransportId);
+            if (!TryParseTransportId(callLockRelease.TransportId, out UsbTransportId? instanceId))
+            {
+                return Task.FromResult(false);
+            }
 
             this.callLockManagement.ReleaseCallLock(instanceId);
             

@@ -21,7 +21,9 @@ namespace Fenlario.DeviceConnector.SystemComm.CallLocking
             {
                 try
                 {
-                    semaphore = Semaphore.OpenExisting(name);
+                    Semaphore existing = Semaphore.OpenExisting(name);
+                    semaphore.Dispose();
+                    semaphore = existing;
                 }
                 catch (WaitHandleCannotBeOpenedException)
                 {

@@ -57,7 +57,7 @@ namespace Fenlario.DeviceConnector.SystemComm.CallLocking
                 {
                     callLocks.Add(deviceId, callLock);
                 }
-                else
+                else if (!callLocks.ContainsKey(deviceId))
                 {
                     callLock.Dispose();
                 }
