@@ -79,7 +79,8 @@ namespace Fenlario.DeviceConnector
         private async Task<ActionBase> ReadNextAction(CancellationToken token)
         {
             var readTask = port.Read(token);
-            var cancellationTask = Task.Delay(-1, token);
+            using var readCancellation = CancellationTokenSource.CreateLinkedTokenSource(token);
+            var cancellationTask = Task.Delay(-1, readCancellation.Token);
 
             var completedTask = await Task.WhenAny(readTask, cancellationTask);
 

@@ -150,8 +150,9 @@ namespace Fenlario.DeviceConnector.Gnp
         {
             var readTask = gnpLockRequests.Reader.ReadAsync(token).AsTask();
             // An endless delay that finishes only when the token fires; WhenAny returns it without
-            // throwing.
-            var cancellationTask = Task.Delay(-1, token);
+            // throwing. It waits on a token of this read alone, so no registration outlives it.
+            using var readCancellation = CancellationTokenSource.CreateLinkedTokenSource(token);
+            var cancellationTask = Task.Delay(-1, readCancellation.Token);
 
             var completedTask = await Task.WhenAny(readTask, cancellationTask);
 

@@ -32,7 +32,7 @@ namespace Fenlario.DeviceConnector.Logging
             CancellationToken cancellationToken = default(CancellationToken))
         {
             var timer = Stopwatch.StartNew();
-            await Task.WhenAny(action.Invoke(), Task.Delay(Timeout.Infinite, cancellationToken));
+            await await Task.WhenAny(action.Invoke(), Task.Delay(Timeout.Infinite, cancellationToken));
             cancellationToken.ThrowIfCancellationRequested();
             timer.Stop();
             await Debug($"{message}: {timer.Elapsed}");
