@@ -167,6 +167,11 @@ namespace Fenlario.DeviceConnector.Devices
         {
             this.deviceHub.DeviceAdded -= this.DeviceHub_DeviceAdded;
             this.deviceHub.DeviceRemoved -= this.DeviceHub_DeviceRemoved;
+            foreach (var device in this.devices.Values)
+            {
+                device.Stop();
+                device.Dispose();
+            }
         }
     }
 }

@@ -149,6 +149,11 @@ namespace Fenlario.DeviceConnector.Devices
         {
             this.deviceHub.DeviceAdded -= this.DeviceHub_DeviceAdded;
             this.deviceHub.DeviceRemoved -= this.DeviceHub_DeviceRemoved;
+            foreach (var device in this.devices.Values)
+            {
+                device.Stop();
+                device.Dispose();
+            }
         }
     }
 }

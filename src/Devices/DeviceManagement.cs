@@ -2,6 +2,7 @@ using GNAudio.DeviceApis.DeviceAbstractions;
 using GNAudio.DeviceApis.UsbDeviceInformation;
 using GNAudio.DeviceApis.UsbDeviceScanning;
 using GNAudio.DeviceApis.UsbHidDevices;
+using GNAudio.DeviceApis.UsbHidDevices.Descriptors;
 using Fenlario.DeviceConnector.Domain;
 using Fenlario.DeviceConnector.Logging;
 using System;
@@ -56,6 +57,10 @@ namespace Fenlario.DeviceConnector.Devices
             usbDeviceScanner.UsbDeviceRemoved -= OnFenlarioUsbDeviceRemoved;
 
             usbDeviceScanner.Stop();
+            foreach (var deviceContext in deviceContexts.Values)
+            {
+                deviceContext.Stop();
+            }
         }
 
         private void OnFenlarioUsbDeviceAdded(object sender, UsbDeviceEventArgs e)
@@ -98,9 +103,11 @@ namespace Fenlario.DeviceConnector.Devices
                 var hidDescriptor = HidDescriptor.For(device.TopLevelCollections);
 
                 // The context is already started before this point. If the ID is already tracked,
-                // only an error is logged and the added event is still published.
+                // the new context is stopped again, an error is logged and the added event is still
+                // published.
                 if (!deviceContexts.TryAdd(device.DeviceInstanceId, deviceContext))
                 {
+                    deviceContext.Stop();
                     logReporter.Error($"The device with instance ID {device.DeviceInstanceId} could not be added.");
                 }
 
@@ -226,7 +233,8 @@ namespace Fenlario.DeviceConnector.Devices
 
         /// <summary>
         /// Throws DeviceRemovedException for an untracked ID. Returns the first collection that
-        /// declares the usage for the given report type, or null if none does.
+        /// declares the usage for the given report type, or throws HidReportDescriptorException if
+        /// none does.
         /// </summary>
         private ITopLevelCollection GetTopLevelCollection(DeviceInstanceId id, ReportType reportType, Usage usage)
         {
@@ -234,7 +242,7 @@ namespace Fenlario.DeviceConnector.Devices
             if (device == null)
                 return null;
             var topLevelCollection = device.TopLevelCollections.WithUsage(reportType, usage).FirstOrDefault();
-            return topLevelCollection;
+            return topLevelCollection ?? throw HidReportDescriptorException.UnsupportedUsage(usage);
         }
 
         private DeviceContext GetDeviceContext(DeviceInstanceId id)

@@ -55,6 +55,11 @@ namespace Fenlario.DeviceConnector.Devices
             usbDeviceScanner.UsbHidDeviceAdded -= OnFenlarioUsbHidDeviceAdded;
             usbDeviceScanner.UsbHidDeviceRemoved -= OnFenlarioUsbHidDeviceRemoved;
             usbDeviceScanner.Stop();
+            foreach (var device in devices.Values)
+            {
+                device.Stop();
+                device.Dispose();
+            }
         }
 
         /// <summary>

@@ -29,8 +29,8 @@ namespace Fenlario.DeviceConnector.Gnp
         }
 
         /// <summary>
-        /// The NACK keeps the request's source, destination and packet id exactly as given, and
-        /// only the type and subcommand change.
+        /// The NACK goes back to the request's source, from its destination, with its packet id;
+        /// the type and subcommand change.
         /// </summary>
         public Task PublishNackOf(TransportId transportId, GnpPacket request) => Publish(transportId, new GnpPacket(request.Source, request.Destination, request.PacketId, PacketType.NACK, NACKSubcommand.ACCESS_DENIED));
     }

@@ -104,7 +104,7 @@ namespace Fenlario.DeviceConnector.SoftphoneIntegration
 
                 lastIsInFocusState = sharedSoftphoneInfo.IsInFocus;
 
-                Registry.CurrentUser.CreateSubKey(RegistrySubKeyName);
+                Registry.CurrentUser.CreateSubKey(RegistrySubKeyName)?.Dispose();
             }
 
             Connected = connected;
