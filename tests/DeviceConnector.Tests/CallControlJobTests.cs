@@ -60,6 +60,8 @@ namespace DeviceConnector.Tests
         public void MutesAndUnmutesAndRelaysTheHeadsetsMuteChanges()
         {
             using var c = Started();
+            c.Send(Call("mute", "talk"));
+            c.WaitLog("error", "No active call session found");
             c.Send(Call("startCall", "talk"));
             c.WaitHost("call-notify active talk");
 

@@ -10,9 +10,9 @@ namespace DeviceConnector.Tests
         [Fact]
         public void StartsWithReadyThenAttachThenScanCompleteAndStopsWhenInputEnds()
         {
-            using var c = new Connector().Add("headset", Headset()).Start();
+            using var c = new Connector().Add("headset", Headset()).Add("usb", Device("usb", @"USB\VID_0B0E&PID_0300\US0001", null, 0x0300)).Start();
 
-            Assert.Equal(new[] { "ready", "attach", "deviceScanComplete" }, c.Events.Take(3).Select(e => e.Get("event")));
+            Assert.Equal(new[] { "ready", "attach", "attach", "deviceScanComplete" }, c.Events.Take(4).Select(e => e.Get("event")));
             Assert.True(c.Wait("ready").Is("fenlarioDirectInstalled", false));
             var attach = c.Wait("attach", e => e.Is("id", HeadsetId) && e.Is("serialNumber", "HS0001") && e.Is("productId", 0x24C8));
             Assert.Contains("\"reportType\":\"Feature\",\"usagePage\":11,\"usage\":158", attach.Get("descriptor"));
@@ -27,8 +27,8 @@ namespace DeviceConnector.Tests
             c.Interrupt();
 
             c.WaitLog("warning", "received signal to terminate");
-            // The handler cancels the run and declines the signal: the run's end (0) races the default handler's exit (130).
-            c.AssertExit(false, 0, 130);
+            // The handler cancels the run and takes the signal: the run ends as on the end of input.
+            c.AssertExit(false, 0);
         }
 
         [Theory]

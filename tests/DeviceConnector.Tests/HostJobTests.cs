@@ -15,6 +15,9 @@ namespace DeviceConnector.Tests
 
             c.Send(new { action = "requestCallLock", transportId = HeadsetId });
             c.Wait("responseCallLock", e => e.Is("transportId", HeadsetId) && e.Is("acquired", true));
+            // Asked again while held, the lock is refused and stays held until released.
+            c.Send(new { action = "requestCallLock", transportId = HeadsetId });
+            c.Wait("responseCallLock", e => e.Is("acquired", false));
             c.Send(new { action = "releaseCallLock", transportId = HeadsetId });
             c.Wait("callLockReleased", e => e.Is("transportId", HeadsetId));
             c.Send(new { action = "requestCallLock", transportId = HeadsetId });
@@ -67,6 +70,8 @@ namespace DeviceConnector.Tests
 
             c.Wait("powerModeChange", e => e.Is("powerMode", "Suspend"));
             c.Wait("powerModeChange", e => e.Is("powerMode", "Resume"));
+            c.AssertExit(true, 0);
+            c.WaitHost("power unregistered");
         }
 
         [Theory]

@@ -170,6 +170,18 @@ namespace DeviceConnector.Tests
         }
     }
 
+    public class RunRuleTests
+    {
+        [Fact]
+        public async Task AFailureOfTheAwaitedWorkReachesTheCaller()
+        {
+            var failing = Task.FromException(new IOException());
+
+            await Assert.ThrowsAsync<IOException>(() => new LogReporter(new Events()).MeasureAsync("Initial device scan", () => failing));
+            await Assert.ThrowsAsync<IOException>(() => new[] { Task.CompletedTask, failing }.WhenAllOrCancelled(CancellationToken.None));
+        }
+    }
+
     public class CallRuleTests
     {
         public static IEnumerable<object[]> StateOperations()
