@@ -62,7 +62,7 @@ namespace Fenlario.DeviceConnector
 
             if (args.Contains("--enable-debug")) logSettings.EnableDebug();
 
-            int exitCode = 0;
+            int exitCode = ExitCode.Success;
             try
             {
                 var services = new ServiceCollection()
@@ -99,12 +99,12 @@ namespace Fenlario.DeviceConnector
             }
             catch (FatalException ex)
             {
-                exitCode = 1;
+                exitCode = ExitCode.UnknownError;
                 await TryLog(l => l.Error(ex.Message));
             }
             catch (Exception exception)
             {
-                exitCode = 1;
+                exitCode = ExitCode.UnknownError;
                 await TryLog(l => l.Error(exception, $"A unhandled exception is causing the {Name} to terminate."));
             }
 

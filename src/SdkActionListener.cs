@@ -80,7 +80,7 @@ namespace Fenlario.DeviceConnector
         {
             var readTask = port.Read(token);
             using var readCancellation = CancellationTokenSource.CreateLinkedTokenSource(token);
-            var cancellationTask = Task.Delay(-1, readCancellation.Token);
+            var cancellationTask = Task.Delay(Timeout.Infinite, readCancellation.Token);
 
             var completedTask = await Task.WhenAny(readTask, cancellationTask);
 

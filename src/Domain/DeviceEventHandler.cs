@@ -79,7 +79,7 @@ namespace Fenlario.DeviceConnector.Domain
         {
             // Only the GnData usage is diverted; every other usage, and GnData while the switch is
             // off, falls through to HID input.
-            if (e.Usage == Usage.GnProtocol.GnData && featureSwitchBoard.IsEnabled("gnp"))
+            if (e.Usage == Usage.GnProtocol.GnData && featureSwitchBoard.IsEnabled(FeatureName.Gnp))
             {
                 // With the GNP feature enabled, GnData input is published as GNP packets instead,
                 // so we don't want to publish these events here
@@ -108,7 +108,7 @@ namespace Fenlario.DeviceConnector.Domain
         /// </summary>
         private void GnpPacketReceived(TransportId id, byte[] packet)
         {
-            if (featureSwitchBoard.IsEnabled("gnp"))
+            if (featureSwitchBoard.IsEnabled(FeatureName.Gnp))
             {
                 var eventData = new EventGnpInput
                 {

@@ -152,7 +152,7 @@ namespace Fenlario.DeviceConnector.Gnp
             // An endless delay that finishes only when the token fires; WhenAny returns it without
             // throwing. It waits on a token of this read alone, so no registration outlives it.
             using var readCancellation = CancellationTokenSource.CreateLinkedTokenSource(token);
-            var cancellationTask = Task.Delay(-1, readCancellation.Token);
+            var cancellationTask = Task.Delay(Timeout.Infinite, readCancellation.Token);
 
             var completedTask = await Task.WhenAny(readTask, cancellationTask);
 

@@ -27,7 +27,7 @@ namespace Fenlario.DeviceConnector.Gnp
 
         public Task Publish(TransportId transportId, GnpPacket packet)
         {
-            if (features.IsEnabled("gnp"))
+            if (features.IsEnabled(FeatureName.Gnp))
             {
                 return gnpMessagePublisher.Publish(transportId, packet);
             }

@@ -10,7 +10,7 @@ namespace Fenlario.DeviceConnector.Utilities
     {
         public static async Task WhenAllOrCancelled(this IEnumerable<Task> tasks, CancellationToken cancellationToken)
         {
-            await await Task.WhenAny(Task.WhenAll(tasks.ToArray()), Task.Delay(-1, cancellationToken));
+            await await Task.WhenAny(Task.WhenAll(tasks.ToArray()), Task.Delay(Timeout.Infinite, cancellationToken));
 
             cancellationToken.ThrowIfCancellationRequested();
         }
