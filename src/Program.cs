@@ -56,7 +56,7 @@ namespace Fenlario.DeviceConnector
                 EnablePrivateGnp = args.Contains("--enable-private-gnp")
             };
 
-            var enableClassicBluetoothWithGnp = args.Contains("--enable-classic-bt-without-gnp");
+            var enableClassicBluetoothWithoutGnp = args.Contains("--enable-classic-bt-without-gnp");
 
             var logSettings = new LogSettings();
 
@@ -75,7 +75,7 @@ namespace Fenlario.DeviceConnector
                 {
                     ConfigureNativeBluetoothClassicServices(services);
                 }
-                else if (enableClassicBluetoothWithGnp)
+                else if (enableClassicBluetoothWithoutGnp)
                 {
                     ConfigureNativeBluetoothClassicWithoutGnpServices(services);
                 }
@@ -224,7 +224,7 @@ namespace Fenlario.DeviceConnector
                 .AddSingleton<IDeviceRegistry>(c => new CompositeDeviceRegistry(c.GetKeyedServices<IDeviceRegistry>(DeviceRegistryServiceKey), c.GetRequiredService<IEventPublisher>()))
                 .AddSingleton<IDeviceEventPublisher, DeviceEventHandler>()
                 .AddSingleton<ICallControlDeviceSelector, CallControlDeviceSelector>()
-                .AddSingleton<CallControl.ApiAdapter.ICallCoordinatorFactory, VoipCallCoordinatorFactory>()
+                .AddSingleton<ICallCoordinatorFactory, VoipCallCoordinatorFactory>()
                 .AddSingleton<IMMDeviceEnumerator, MMDeviceEnumeratorWrapper>()
                 .AddSingleton<IGnpLock>(GnpLock.Create())
                 .AddSingleton<IGnpPublisher, GnpPublisher>()
@@ -233,7 +233,7 @@ namespace Fenlario.DeviceConnector
                 .AddSingleton<IGnpMessagePublisher, GnpMessagePublisher>()
                 .AddSingleton<ISystemEventMonitor, PowrprofPowerModeMonitor>()
                 .AddSingleton<IGnpLockQueue, GnpLockQueue>()
-                .AddSingleton<IGnpAccessControl>(_ => _.GetRequiredService<IGnpAccessControlFactory>().Create())
+                .AddSingleton<IGnpAccessControl>(c => c.GetRequiredService<IGnpAccessControlFactory>().Create())
                 .AddSingleton<IGnpAccessControlFactory, GnpAccessControlFactory>()
                 .AddSingleton<ISystemEventHandler, SystemEventHandler>()
                 .AddSingleton<IActionHandler, CallLockHandler>()

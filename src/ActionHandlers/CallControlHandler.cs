@@ -19,7 +19,7 @@ namespace Fenlario.DeviceConnector.ActionHandlers
         private readonly ILogReporter logger;
         private readonly ICallCoordinatorFactory callCoordinatorFactory;
         private readonly AsyncLockContext lockContext;
-        private readonly Dictionary<string, CallControlSession> callContexts;
+        private readonly Dictionary<string, CallControlSession> callControlSessions;
         private readonly ICallControlDeviceSelector deviceSelector;
         private readonly ISoftphoneRegistry softphoneRegistry;
 
@@ -32,17 +32,17 @@ namespace Fenlario.DeviceConnector.ActionHandlers
             this.deviceSelector = deviceSelector;
             this.softphoneRegistry = softphoneRegistry;
             lockContext = new AsyncLockContext();
-            callContexts = new Dictionary<string, CallControlSession>();
+            callControlSessions = new Dictionary<string, CallControlSession>();
         }
 
         public void Dispose()
         {
-            foreach (CallControlSession callControlSession in callContexts.Values)
+            foreach (CallControlSession callControlSession in callControlSessions.Values)
             {
                 callControlSession.Dispose();
             }
             
-            callContexts.Clear();
+            callControlSessions.Clear();
         }
 
         public async Task<bool> HandleAsync(ActionBase action)
@@ -52,7 +52,7 @@ namespace Fenlario.DeviceConnector.ActionHandlers
                 return await (action switch
                 {
                     StartCallAction startCallAction => HandleStartCall(startCallAction),
-                    SignalIncomingCallAction signalIncomingCallAction => SignalIncomingCallAction(signalIncomingCallAction),
+                    SignalIncomingCallAction signalIncomingCallAction => HandleSignalIncomingCall(signalIncomingCallAction),
                     EndCallAction endCallAction => HandleEndCall(endCallAction),
                     AcceptIncomingCallAction acceptIncomingCallAction => HandleAcceptIncomingCall(acceptIncomingCallAction),
                     RejectIncomingCallAction rejectIncomingCallAction => HandleRejectIncomingCall(rejectIncomingCallAction),
@@ -92,7 +92,7 @@ namespace Fenlario.DeviceConnector.ActionHandlers
             {
                 using (await lockContext.Lock())
                 {
-                    callContexts.Remove(endCallAction.TransportId);
+                    callControlSessions.Remove(endCallAction.TransportId);
                     session.Dispose();
                 }
             }
@@ -100,7 +100,7 @@ namespace Fenlario.DeviceConnector.ActionHandlers
             return true;
         }
 
-        private async Task<bool> SignalIncomingCallAction(SignalIncomingCallAction signalIncomingCallAction)
+        private async Task<bool> HandleSignalIncomingCall(SignalIncomingCallAction signalIncomingCallAction)
         {
             CallControlSession session = await GetSessionOrCreateNew(signalIncomingCallAction.TransportId);
             
@@ -167,9 +167,9 @@ namespace Fenlario.DeviceConnector.ActionHandlers
         private async Task<CallControlSession> GetSessionOrCreateNew(string transportId)
         {
             using IDisposable _ = await lockContext.Lock();
-            if (callContexts.TryGetValue(transportId, out CallControlSession existingCallContext))
+            if (callControlSessions.TryGetValue(transportId, out CallControlSession existingSession))
             {
-                return existingCallContext;
+                return existingSession;
             }
 
             ICallControlDevice callControlDevice = await this.deviceSelector.GetCallControlDevice(new TransportId(transportId));
@@ -178,7 +178,7 @@ namespace Fenlario.DeviceConnector.ActionHandlers
             ICallCoordinator callCoordinator = callCoordinatorFactory.Create();
             CallControlSession callControlSession =
                 new CallControlSession(eventPublisher, logger, callCoordinator, this.softphoneRegistry, callControlDevice);
-            callContexts.Add(transportId, callControlSession);
+            callControlSessions.Add(transportId, callControlSession);
 
             return callControlSession;
         }
@@ -186,7 +186,7 @@ namespace Fenlario.DeviceConnector.ActionHandlers
         private async Task<CallControlSession> GetSession(string transportId)
         {
             using IDisposable _ = await lockContext.Lock();
-            if (!callContexts.TryGetValue(transportId, out CallControlSession session))
+            if (!callControlSessions.TryGetValue(transportId, out CallControlSession session))
             {
                 throw new NoCallControlSessionException();
             }

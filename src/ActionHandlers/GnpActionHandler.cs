@@ -57,8 +57,8 @@ namespace Fenlario.DeviceConnector.ActionHandlers
                 return true;
             }            
 
-            var usbTransportId = new TransportId(gnpCommand.TransportId);
-            await gnpDispatcher.SendGnpPacket(usbTransportId, gnpCommand.CommandData);
+            var transportId = new TransportId(gnpCommand.TransportId);
+            await gnpDispatcher.SendGnpPacket(transportId, gnpCommand.CommandData);
             return true;
         }
     }

@@ -6,11 +6,11 @@ namespace Fenlario.DeviceConnector.ActionHandlers
 {
     internal class GnpLockHandler : IActionHandler
     {
-        private readonly IGnpLockQueue gnpLockManagement;
+        private readonly IGnpLockQueue gnpLockQueue;
 
-        public GnpLockHandler(IGnpLockQueue gnpLockManagement)
+        public GnpLockHandler(IGnpLockQueue gnpLockQueue)
         {
-            this.gnpLockManagement = gnpLockManagement;
+            this.gnpLockQueue = gnpLockQueue;
         }
 
         public Task<bool> HandleAsync(ActionBase action)
@@ -18,11 +18,11 @@ namespace Fenlario.DeviceConnector.ActionHandlers
             switch (action)
             {
                 case ActionRequestGnpLock gnpLockRequest:
-                    gnpLockManagement.AcquireGnpLock(gnpLockRequest.Token);
+                    gnpLockQueue.AcquireGnpLock(gnpLockRequest.Token);
                     break;
 
                 case ActionReleaseGnpLock gnpLockRelease:
-                    gnpLockManagement.ReleaseGnpLock(gnpLockRelease.Token);
+                    gnpLockQueue.ReleaseGnpLock(gnpLockRelease.Token);
                     break;
 
                 default:

@@ -40,7 +40,7 @@ namespace Fenlario.DeviceConnector.ActionHandlers
             }
 
             softphoneIntegration.ConnectClient(new Guid(setSoftphoneInfoAction.Id), setSoftphoneInfoAction.Name, typeof(SoftphoneHandler).Assembly.GetName().Version);
-            softphoneIntegration.InFocus = inFocus => { SendInFocusUpdate(inFocus); };
+            softphoneIntegration.InFocusChanged = inFocus => { SendInFocusUpdate(inFocus); };
 
             if (!fenlarioDirectHelper.IsFenlarioDirectInstalled())
             {

@@ -23,7 +23,7 @@ namespace Fenlario.DeviceConnector.Domain
         };
 
         [DllImport("Powrprof.dll", SetLastError = true)]
-        public static extern uint PowerRegisterSuspendResumeNotification(uint flags, ref DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS receipient, ref IntPtr registrationHandle);
+        public static extern uint PowerRegisterSuspendResumeNotification(uint flags, ref DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS recipient, ref IntPtr registrationHandle);
 
         [DllImport("Powrprof.dll", SetLastError = true)]
         public static extern uint PowerUnregisterSuspendResumeNotification(IntPtr registrationHandle);

@@ -34,9 +34,9 @@ namespace Fenlario.DeviceConnector.Gnp
             return new GnpAllowListAccessControl(allowList);
         }
 
-        private static AllowList ReadAllowListFrom(String handle)
+        private static AllowList ReadAllowListFrom(String resourceName)
         {
-            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(handle))
+            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
             using (StreamReader reader = new StreamReader(stream))
             {
                 return AllowList.Parse(reader.ReadToEnd());

@@ -8,25 +8,25 @@ namespace Fenlario.DeviceConnector.Gnp
     class GnpDispatcher : IGnpDispatcher
     {
         private ILogReporter logger;
-        private IDeviceRegistry deviceHub;
+        private IDeviceRegistry deviceRegistry;
         private IGnpAccessControl gnpAccess;
         private IGnpPublisher gnpPublisher;
 
         public GnpDispatcher(
             ILogReporter logger,
-            IDeviceRegistry deviceHub,
+            IDeviceRegistry deviceRegistry,
             IGnpAccessControl gnpAccess,
             IGnpPublisher gnpPublisher)
         {
             this.logger = logger;
-            this.deviceHub = deviceHub;
+            this.deviceRegistry = deviceRegistry;
             this.gnpAccess = gnpAccess;
             this.gnpPublisher = gnpPublisher;
         }
 
         public async Task SendGnpPacket(TransportId transportId, byte[] packetData)
         {
-            var gnpDevice = deviceHub.GetDevice(transportId) as IGnpDevice;
+            var gnpDevice = deviceRegistry.GetDevice(transportId) as IGnpDevice;
 
             if (gnpDevice is null)
             {

@@ -20,7 +20,7 @@ namespace Fenlario.DeviceConnector.SoftphoneIntegration
 
         public bool Connected { get; private set; } = false;
 
-        public Action<bool> InFocus { get; set; } = null;
+        public Action<bool> InFocusChanged { get; set; } = null;
 
         public bool IsInFocus
         {
@@ -158,7 +158,7 @@ namespace Fenlario.DeviceConnector.SoftphoneIntegration
                 var isInFocus = sharedSoftphoneInfo?.IsInFocus ?? false;
                 lastIsInFocusState = isInFocus;
 
-                InFocus?.Invoke(isInFocus);
+                InFocusChanged?.Invoke(isInFocus);
             }
         }
     }

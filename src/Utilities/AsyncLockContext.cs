@@ -6,26 +6,26 @@ namespace Fenlario.DeviceConnector.Utilities
 {
     internal sealed class AsyncLockContext : IDisposable
     {
-        readonly SemaphoreSlim callContextLock = new SemaphoreSlim(1, 1);
+        readonly SemaphoreSlim semaphore = new SemaphoreSlim(1, 1);
 
         public void Dispose()
         {
-            callContextLock.Dispose();
+            semaphore.Dispose();
         }
 
         public async Task<IDisposable> Lock()
         {
-            await callContextLock.WaitAsync();
-            return new LockContext(callContextLock);
+            await semaphore.WaitAsync();
+            return new LockContext(semaphore);
         }
 
         private sealed class LockContext : IDisposable
         {
             private readonly SemaphoreSlim semaphore;
 
-            public LockContext(SemaphoreSlim callContextLock)
+            public LockContext(SemaphoreSlim semaphore)
             {
-                semaphore = callContextLock;
+                this.semaphore = semaphore;
             }
 
             public void Dispose()

@@ -17,11 +17,11 @@ namespace Fenlario.DeviceConnector.Utilities
 
         public static CancellationTokenSource CancelWhenDone(this Task task)
         {
-            var listenerCancellation = new CancellationTokenSource();
+            var cancellation = new CancellationTokenSource();
 
-            task.ContinueWith(_ => listenerCancellation.Cancel(), TaskContinuationOptions.ExecuteSynchronously);
+            task.ContinueWith(_ => cancellation.Cancel(), TaskContinuationOptions.ExecuteSynchronously);
 
-            return listenerCancellation;
+            return cancellation;
         }
     }
 }
