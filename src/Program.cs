@@ -132,10 +132,10 @@ namespace Fenlario.DeviceConnector
                 ? $"Unhandled exception. The {Name} is terminating."
                 : "Unhandled exception.";
 
-            if ((e.ExceptionObject as Exception) != null)
+            if (e.ExceptionObject is Exception exception)
             {
                 logReporter?
-                    .Error(e.ExceptionObject as Exception, reason)
+                    .Error(exception, reason)
                     .GetAwaiter().GetResult();
             }
             else

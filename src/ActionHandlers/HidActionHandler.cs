@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using GNAudio.DeviceApis.DeviceAbstractions;
+using GNAudio.DeviceApis.UsbDeviceInformation;
 using GNAudio.DeviceApis.UsbHidDevices.Descriptors;
 using Fenlario.DeviceConnector.Devices;
 using Fenlario.NET.Sdk.DeviceConnector.Protocol.Actions;
@@ -55,13 +56,13 @@ namespace Fenlario.DeviceConnector.ActionHandlers
         private async Task<bool> HandleHidOutput(ActionHidOutput hidOutput)
         {
             var transportId = UsbTransportId.Parse(hidOutput.Id);
-            GNAudio.DeviceApis.UsbDeviceInformation.Usage usage = GNAudio.DeviceApis.UsbDeviceInformation.Usage.Get(hidOutput.UsagePage, hidOutput.Usage);
+            Usage usage = Usage.Get(hidOutput.UsagePage, hidOutput.Usage);
 
             if (IsBinaryReportItem(usage, hidOutput.Value))
             {
                 await this.hidDeviceRegistry.SendButtonReportAsync(transportId, usage, hidOutput.Value[0] > 0);
             }
-            else if (usage == GNAudio.DeviceApis.UsbDeviceInformation.Usage.GnProtocol.GnData)
+            else if (usage == Usage.GnProtocol.GnData)
             {
                 // GnData received from the SDK may arrive in fragments
                 this.gnpDispatcher.SendPacketFragment(transportId, hidOutput.Value);
@@ -74,15 +75,15 @@ namespace Fenlario.DeviceConnector.ActionHandlers
             return true;
         }
 
-        private static bool IsBinaryReportItem(GNAudio.DeviceApis.UsbDeviceInformation.Usage usage, byte[] data)
+        private static bool IsBinaryReportItem(Usage usage, byte[] data)
         {
-            return data.Length == 1 && data[0] < 2 && usage != GNAudio.DeviceApis.UsbDeviceInformation.Usage.GnProtocol.GnData;
+            return data.Length == 1 && data[0] < 2 && usage != Usage.GnProtocol.GnData;
         }
 
         private Task<bool> HandleSetFeature(ActionSetHidFeature setFeature)
         {
             var transportId = UsbTransportId.Parse(setFeature.Id);
-            GNAudio.DeviceApis.UsbDeviceInformation.Usage usage = GNAudio.DeviceApis.UsbDeviceInformation.Usage.Get(setFeature.UsagePage, setFeature.Usage);
+            Usage usage = Usage.Get(setFeature.UsagePage, setFeature.Usage);
 
             hidDeviceRegistry.SetFeatureReport(transportId, usage, setFeature.Value > 0);
 
@@ -92,7 +93,7 @@ namespace Fenlario.DeviceConnector.ActionHandlers
         private Task<bool> HandleGetFeature(ActionRequestHidFeature getFeature)
         {
             var transportId = UsbTransportId.Parse(getFeature.Id);
-            GNAudio.DeviceApis.UsbDeviceInformation.Usage usage = GNAudio.DeviceApis.UsbDeviceInformation.Usage.Get(getFeature.UsagePage, getFeature.Usage);
+            Usage usage = Usage.Get(getFeature.UsagePage, getFeature.Usage);
 
             bool value = hidDeviceRegistry.GetFeatureReport(transportId, usage);
 

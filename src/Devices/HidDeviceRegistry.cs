@@ -170,8 +170,7 @@ namespace Fenlario.DeviceConnector.Devices
         {
             try
             {
-                var d = GenerateDevicePath(devices[id].Device);
-                return d;
+                return GenerateDevicePath(devices[id].Device);
             }
             catch (Exception)
             {

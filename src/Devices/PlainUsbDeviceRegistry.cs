@@ -82,11 +82,11 @@ namespace Fenlario.DeviceConnector.Devices
         {
             try
             {
-                var d = new UsbDevice(new TransportId(device.DeviceInstanceId.Value), device.Description,
+                var usbDevice = new UsbDevice(new TransportId(device.DeviceInstanceId.Value), device.Description,
                     device.VendorId, device.ProductId);
-                if (devices.TryAdd(d.TransportId, d))
+                if (devices.TryAdd(usbDevice.TransportId, usbDevice))
                 {
-                    await eventPublisher.DeviceAdded(d);
+                    await eventPublisher.DeviceAdded(usbDevice);
                 }
                 else
                 {

@@ -187,8 +187,8 @@ namespace Fenlario.DeviceConnector.Devices
         /// </summary>
         private static HidValueType Map(ValueType valueType) => valueType switch
         {
-            ValueType.Absolute => Fenlario.NET.Sdk.DeviceConnector.Protocol.Events.HidValueType.Absolute,
-            ValueType.Relative => Fenlario.NET.Sdk.DeviceConnector.Protocol.Events.HidValueType.Relative,
+            ValueType.Absolute => HidValueType.Absolute,
+            ValueType.Relative => HidValueType.Relative,
             _ => throw new InvalidOperationException($"Unknown value type '{valueType}'")
         };
 

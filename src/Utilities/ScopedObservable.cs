@@ -12,8 +12,8 @@ namespace Fenlario.DeviceConnector.Utilities
     {
         public ScopedObservable(IConnectableObservable<T> connectable)
         {
-            subject = connectable;
-            subscription = subject.Connect();
+            this.connectable = connectable;
+            subscription = connectable.Connect();
         }
 
         public void Dispose()
@@ -23,11 +23,11 @@ namespace Fenlario.DeviceConnector.Utilities
 
         public IDisposable Subscribe(IObserver<T> observer)
         {
-            return ((IObservable<T>)subject).Subscribe(observer);
+            return connectable.Subscribe(observer);
         }
 
         private readonly IDisposable subscription;
-        IConnectableObservable<T> subject;
+        IConnectableObservable<T> connectable;
     }
 
     internal static class ScopedObservableExtensions

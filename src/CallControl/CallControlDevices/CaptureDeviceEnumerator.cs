@@ -24,9 +24,7 @@ namespace Fenlario.DeviceConnector.CallControl.CallControlDevices
         public CaptureDevice GetDefaultDevice()
         {
             deviceEnumerator.GetDefaultAudioEndpoint(EDataFlow.eCapture, ERole.eCommunications, out var device);
-            var captureDevice = captureDeviceFactory.CreateFrom(device);
-
-            return captureDevice;
+            return captureDeviceFactory.CreateFrom(device);
         }
 
         public CaptureDevice GetCaptureDeviceForContainer(Guid containerId)
@@ -50,9 +48,7 @@ namespace Fenlario.DeviceConnector.CallControl.CallControlDevices
 
             for (uint index = 0; index < count; index++)
             {
-                var device = captureDeviceCollection.Get(index);
-
-                yield return device;
+                yield return captureDeviceCollection.Get(index);
             }
         }
 

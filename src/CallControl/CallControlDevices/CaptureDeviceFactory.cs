@@ -17,9 +17,7 @@ namespace Fenlario.DeviceConnector.CallControl.CallControlDevices
             var containerId = propertyStore.GetContainerId();
             var name = propertyStore.GetFriendlyName();
 
-            var win10CapterDevice = new CaptureDevice(id, name, containerId, device);
-
-            return win10CapterDevice;
+            return new CaptureDevice(id, name, containerId, device);
         }
     }
 }
