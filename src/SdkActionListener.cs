@@ -64,7 +64,7 @@ namespace Fenlario.DeviceConnector
                 }
                 catch (OtherEndClosedStreamException)
                 {
-                    // This is likely due to the SDK termainting
+                    // This is likely due to the SDK terminating
                     // which will also terminate the DC
                     break;
                 }

@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using Fenlario.DeviceConnector.CallControl.ApiAdapter;
 using Fenlario.NET.Sdk.DeviceConnector.Protocol;
 using Fenlario.NET.Sdk.DeviceConnector.Protocol.Events.CallControl;
+using Windows.ApplicationModel.Calls;
 
 
 namespace Fenlario.DeviceConnector.CallControl
@@ -53,7 +54,7 @@ namespace Fenlario.DeviceConnector.CallControl
             throw CallStateError.CannotResumeNotOnHold();
         }
 
-        private void CallEndRequested(IPhoneCall sender, Windows.ApplicationModel.Calls.CallStateChangeEventArgs args)
+        private void CallEndRequested(IPhoneCall sender, CallStateChangeEventArgs args)
         {
             this.eventPublisher.Publish(new EndCallRequestedEvent
             {
@@ -62,7 +63,7 @@ namespace Fenlario.DeviceConnector.CallControl
             });
         }
 
-        private void CallHoldRequested(IPhoneCall sender, Windows.ApplicationModel.Calls.CallStateChangeEventArgs args)
+        private void CallHoldRequested(IPhoneCall sender, CallStateChangeEventArgs args)
         {
             this.eventPublisher.Publish(new HoldRequestedEvent
             {

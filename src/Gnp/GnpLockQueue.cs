@@ -83,7 +83,7 @@ namespace Fenlario.DeviceConnector.Gnp
 
                     gnpLock.Take();
 
-                    NotifyLockAcquisitions(nextLock);
+                    NotifyLockAcquired(nextLock);
 
                     // Usually the event made by AcquireGnpLock; a fresh one is made only if the
                     // entry was already removed, e.g. when the same id was queued twice.
@@ -120,7 +120,7 @@ namespace Fenlario.DeviceConnector.Gnp
             resetEvent.WaitOne();
         }
 
-        private void NotifyLockAcquisitions(string id) => eventPublisher.Publish(new EventResponseGnpLock { Token = id });
+        private void NotifyLockAcquired(string id) => eventPublisher.Publish(new EventResponseGnpLock { Token = id });
 
         private ManualResetEvent GetOrAddReleaseResetEvent(string id)
         {
